@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Web.Script.Serialization;
+using WelveLia;
 
 internal sealed class GeminiBrowserAutomation : IDisposable
 {
@@ -906,7 +907,8 @@ internal sealed class GeminiBrowserAutomation : IDisposable
             @"C:\Program Files\Google\Chrome\Application\chrome.exe",
             @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe",
             @"C:\Program Files\Microsoft\Edge\Application\msedge.exe",
-            @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe"
+            @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe",
+            "/usr/bin/chromium"
         };
 
         foreach (var candidate in candidates)
