@@ -10,7 +10,8 @@ const path = require('path');
 const crypto = require('crypto');
 
 const site = path.join(__dirname, 'site');
-const state = path.join(__dirname, '.state');
+// The certificate stubs/start made, in the folder it passes.
+const state = process.argv[2];
 const products = {
   '/products/atlas-a1': 'atlas-a1.html',
   '/products/mini-m1': 'mini-m1.html'
