@@ -286,14 +286,15 @@ internal sealed class MainForm : Form
 
     private async void OnPasteReferenceClick(object sender, EventArgs e)
     {
-        var image = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
-        if (image == null)
+        await AddReferencesAsync(() =>
         {
-            MessageBox.Show(this, "剪贴板里没有图片。", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return;
-        }
-        var bitmap = image as Bitmap ?? new Bitmap(image);
-        await AddReferencesAsync(() => Task.WhenAll(ReferenceImage.FromBitmapAsync(bitmap, "pasted.png")));
+            var image = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
+            if (image == null)
+            {
+                throw new InvalidOperationException("剪贴板里没有图片。");
+            }
+            return Task.WhenAll(ReferenceImage.FromBitmapAsync(image as Bitmap ?? new Bitmap(image), "pasted.png"));
+        });
     }
 
     private void OnClearReferencesClick(object sender, EventArgs e)
