@@ -54,6 +54,7 @@ internal static class BelreRixProductParser
         // link and an m link for the same path therefore fetch the same page.
         var builder = new UriBuilder(uri);
         builder.Scheme = "https";
+        builder.Port = -1;
         builder.Host = "m.belrerix.com";
         builder.Query = string.Empty;
         return builder.Uri.ToString();

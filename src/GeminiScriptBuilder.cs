@@ -215,7 +215,7 @@ async function runCampaignJob(input) {
 
   while (images.length < expectedCount) {
     const nextIndex = images.length;
-    const followupIndex = Math.max(0, nextIndex - Math.max(1, initialWaveCount));
+    const followupIndex = nextIndex;
     const followupText = followupPrompts[followupIndex] || ('Continue the same campaign and generate only Image ' + (nextIndex + 1) + ' now. Return one standalone image only.');
     let nextImage = null;
 
@@ -1679,10 +1679,13 @@ function safelyClick(element) {
   addTarget(original.closest ? original.closest('button, [role=""button""]') : null);
   addTarget(original.parentElement);
 
+  // Only one click is delivered in all, as a toggle or a menu flips on each click.
+  let clicked = false;
   for (const clickTarget of targets) {
     try {
-      if (typeof clickTarget.click === 'function') {
+      if (!clicked && typeof clickTarget.click === 'function') {
         clickTarget.click();
+        clicked = true;
       }
     } catch (error) {
     }
@@ -1691,7 +1694,9 @@ function safelyClick(element) {
     try { clickTarget.dispatchEvent(new MouseEvent('mousedown', options)); } catch (error) {}
     try { clickTarget.dispatchEvent(new MouseEvent('pointerup', options)); } catch (error) {}
     try { clickTarget.dispatchEvent(new MouseEvent('mouseup', options)); } catch (error) {}
-    try { clickTarget.dispatchEvent(new MouseEvent('click', options)); } catch (error) {}
+    if (!clicked) {
+      try { clickTarget.dispatchEvent(new MouseEvent('click', options)); clicked = true; } catch (error) {}
+    }
   }
 }
 

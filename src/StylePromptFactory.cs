@@ -297,7 +297,7 @@ internal static class StylePromptFactory
                 // them gets the reliability branch in each builder.
                 Kind = "performance",
                 Headline = string.IsNullOrWhiteSpace(product.Hashrate) ? "Mining Performance" : product.Hashrate + " Performance",
-                Subline = string.IsNullOrWhiteSpace(product.Coin) ? "Built for mining output" : "Built for " + product.Coin + "-focused " + Display(product.Algorithm) + " output",
+                Subline = string.IsNullOrWhiteSpace(product.Coin) ? "Built for mining output" : "Built for " + product.Coin + "-focused " + (string.IsNullOrWhiteSpace(product.Algorithm) ? string.Empty : product.Algorithm + " ") + "output",
                 Tag = string.IsNullOrWhiteSpace(product.Coin) ? "High Throughput" : product.Coin + " Focused",
                 NetworkSceneLabel = networkSceneLabel
             },
@@ -328,7 +328,7 @@ internal static class StylePromptFactory
             new ThemeAngle
             {
                 Kind = "reliability",
-                Headline = string.IsNullOrWhiteSpace(product.Warranty) ? "Long-Run Confidence" : "Compact Long-Run Mining",
+                Headline = string.IsNullOrWhiteSpace(product.Warranty) ? "Long-Run Confidence" : "Long-Run Mining",
                 Subline = string.IsNullOrWhiteSpace(product.Warranty) ? "Stable hardware positioning" : product.Warranty + " warranty shown",
                 Tag = string.IsNullOrWhiteSpace(product.Noise) ? "Stable Hardware" : product.Noise + " Design",
                 NetworkSceneLabel = networkSceneLabel

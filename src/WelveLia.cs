@@ -130,10 +130,10 @@ internal static class ImageHelper
         using (MemoryStream ms = new MemoryStream(bytes))
         using (Image img = Image.FromStream(ms))
         {
-            // The clone holds its own copy of the pixels, so it stays usable after the stream and
-            // the decoded image are disposed; GDI+ needs the stream to stay open for the life of
-            // an image loaded from it.
-            return (Image)img.Clone();
+            // The new bitmap holds its own copy of the pixels, so it stays usable after the stream
+            // and the decoded image are disposed; GDI+ needs the stream to stay open for the life
+            // of an image loaded from it, and a clone of that image may still read from it.
+            return new Bitmap(img);
         }
     }
 }

@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using DralaTor;
@@ -131,7 +135,8 @@ public class GeminiTests
     {
         var master = "Image 1" + Environment.NewLine + ShortHeadline + Environment.NewLine + "Image 2" + Environment.NewLine + ShortHeadline;
 
-        var records = await _gemini.Automation.RunCampaignAsync(master, new List<string> { LongHeadline }, _none, 3);
+        // The continuation prompts stand one for each image, so Image 3 gets the third.
+        var records = await _gemini.Automation.RunCampaignAsync(master, new List<string> { ShortHeadline, ShortHeadline, LongHeadline }, _none, 3);
 
         Assert.Equal(3, records.Count);
         Assert.Equal(0, TestFiles.BrightPixels(records[1].Image, 98, 120));
@@ -166,6 +171,7 @@ public class GeminiTests
             Assert.Contains("-32601", error.Message);
         }
     }
+
 }
 
 public class GeminiAutomationGuardTests
@@ -182,5 +188,44 @@ public class GeminiAutomationGuardTests
             Assert.Equal("Master prompt is empty.", master.Message);
             Assert.Empty(await automation.RecoverGeneratedImagesFromActivePageAsync(5));
         }
+    }
+
+    [Fact]
+    public async Task A_command_still_waiting_when_the_peer_sends_a_close_frame_fails_instead_of_hanging()
+    {
+        // A WebSocket peer that answers the handshake, reads one command and sends a close frame.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var peer = Task.Run(async () =>
+        {
+            using (var client = await listener.AcceptTcpClientAsync())
+            {
+                var stream = client.GetStream();
+                var reader = new StreamReader(stream, Encoding.ASCII);
+                string line, key = null;
+                while ((line = reader.ReadLine()) != string.Empty)
+                {
+                    key = line.StartsWith("Sec-WebSocket-Key:") ? line.Substring(18).Trim() : key;
+                }
+                var accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+                var reply = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+                await stream.WriteAsync(reply, 0, reply.Length);
+                await stream.ReadAsync(new byte[4096], 0, 4096);
+                await stream.WriteAsync(new byte[] { 0x88, 0x00 }, 0, 2);
+                await Task.Delay(1000);
+            }
+        });
+
+        using (var connection = new DevToolsConnection(new Uri("ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/")))
+        {
+            await connection.ConnectAsync();
+            var waiting = connection.SendCommandAsync("Runtime.evaluate", null);
+
+            Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(5000)));
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => waiting);
+            Assert.Equal("Chrome 调试连接已关闭。", error.Message);
+        }
+        await peer;
+        listener.Stop();
     }
 }

@@ -11,7 +11,7 @@ public class ProductTests
     }
 
     [Fact]
-    public async Task FetchAsync_reads_a_www_link_through_the_mobile_host_without_its_query()
+    public async Task FetchAsync_reads_a_www_or_plain_http_link_through_the_mobile_host_over_https_without_its_query()
     {
         var product = await BelreRixProductParser.FetchAsync("https://www.belrerix.com/products/atlas-a1?ref=banner");
 
@@ -22,6 +22,8 @@ public class ProductTests
             new[] { product.Algorithm, product.Coin, product.Hashrate, product.Power, product.Efficiency, product.Voltage, product.Network, product.Noise, product.Dimensions, product.Weight, product.Warranty });
         Assert.Equal(5, product.SellingPointsEn.Count);
         Assert.StartsWith("Built for SHA-256 and optimized for BTC mining", product.SellingPointsEn[0]);
+        var plain = await BelreRixProductParser.FetchAsync("http://www.belrerix.com/products/atlas-a1");
+        Assert.Equal("https://m.belrerix.com/products/atlas-a1", plain.ScrapeUrl);
     }
 
     [Theory]

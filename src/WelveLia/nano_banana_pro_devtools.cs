@@ -86,7 +86,7 @@ namespace WelveLia
                             WebSocketReceiveResult result = await _socket.ReceiveAsync(buffer, _cts.Token);
                             if (result.MessageType == WebSocketMessageType.Close)
                             {
-                                return;
+                                throw new InvalidOperationException("Chrome 调试连接已关闭。");
                             }
 
                             ms.Write(buffer.Array, buffer.Offset, result.Count);
@@ -127,8 +127,8 @@ namespace WelveLia
             }
             catch (Exception ex)
             {
-                // Any receive or parse failure ends the loop. Every request still waiting is
-                // failed with that same exception, so no caller waits forever.
+                // Any receive or parse failure, or a close frame, ends the loop. Every request still
+                // waiting is failed with that same exception, so no caller waits forever.
                 foreach (var item in _pending.ToArray())
                 {
                     TaskCompletionSource<Dictionary<string, object>> tcs;
