@@ -210,13 +210,11 @@ async function runCampaignJob(input) {
     });
   }
 
-  const initialWaveCount = images.length;
   await waitForGenerationToFinish(65000);
 
   while (images.length < expectedCount) {
     const nextIndex = images.length;
-    const followupIndex = nextIndex;
-    const followupText = followupPrompts[followupIndex] || ('Continue the same campaign and generate only Image ' + (nextIndex + 1) + ' now. Return one standalone image only.');
+    const followupText = followupPrompts[nextIndex] || ('Continue the same campaign and generate only Image ' + (nextIndex + 1) + ' now. Return one standalone image only.');
     let nextImage = null;
 
     for (let attempt = 0; attempt < 2 && !nextImage; attempt += 1) {
