@@ -413,7 +413,7 @@ function findImageModeButtonStable() {
       if (element.getAttribute('role') === 'button') score += 80;
       if (/card-zero-state/.test(String(element.className || ''))) score += 60;
       if (/^\u5236\u4f5c\u56fe\u7247$/.test(label) || /^create images?$/i.test(label)) score += 40;
-      if (/鎸夐挳|button/i.test(label)) score += 20;
+      if (/按钮|button/i.test(label)) score += 20;
       score -= label.length;
       score += Math.max(0, 200 - Math.abs((rect.top || 0) - 520) * 0.2);
       return { element: element, score: score };
@@ -526,7 +526,7 @@ async function ensureInteractiveHomeReady() {
   const isReady = function() {
     return !!document.querySelector('button.card-zero-state')
       || !!document.querySelector('button[data-test-id=""bard-mode-menu-button""]')
-      || !!findClickable(/鍒朵綔鍥剧墖|create images?|鍒涗綔闊充箰|甯\uE1BD垜瀛︿範|鍒涗綔瑙嗛\uE576/i, 120);
+      || !!findClickable(/制作图片|create images?|创作音乐|帮我学习|创作视频/i, 120);
   };
 
   if (await waitFor(isReady, 2500)) {
@@ -546,15 +546,15 @@ async function ensureInteractiveHomeReady() {
 
 async function maybeSwitchToImageMode() {
   const patterns = [
-    /鍒朵綔鍥剧墖/i,
+    /制作图片/i,
     /create images?/i,
     /image generation/i,
     /generate image/i,
     /create image/i,
     /images?$/i,
-    /鍥剧墖鐢熸垚/i,
-    /^鍥剧墖$/i,
-    /^鍥惧儚$/i
+    /图片生成/i,
+    /^图片$/i,
+    /^图像$/i
   ];
 
   for (const pattern of patterns) {
@@ -637,7 +637,7 @@ async function tryAttachByFileInput(files) {
 
     fileInput = findFileInput();
     if (!fileInput) {
-      const addFileButton = findClickable(/娣诲姞鏂囦欢|add file|upload from computer|upload file|choose file/i, 120);
+      const addFileButton = findClickable(/添加文件|add file|upload from computer|upload file|choose file/i, 120);
       if (addFileButton) {
         safelyClick(addFileButton);
         await sleep(600);
@@ -893,7 +893,7 @@ function findGeneratedImageCapture() {
       if (!isVisible(element)) return false;
       const label = getElementLabel(element);
       if (!label || label.length > 120) return false;
-      return /鍒嗕韩鍥剧墖|澶嶅埗鍥剧墖|涓嬭浇瀹屾暣灏哄\uE1ED鐨勫浘鐗噟share image|copy image|download full size image/i.test(label)
+      return /分享图片|复制图片|下载完整尺寸的图片|share image|copy image|download full size image/i.test(label)
         || /generated-image-button|share-button|copy-button/.test(String(element.className || ''));
     });
 
@@ -922,7 +922,7 @@ function hasGenerationStopButton() {
     const className = String(element.className || '');
     const label = getElementLabel(element);
     return (/send-button/i.test(className) && /\bstop\b/i.test(className))
-      || /stop generating|stop response|鍋滄\uE11B鍥炵瓟|鍋滄\uE11B鐢熸垚/i.test(label);
+      || /stop generating|stop response|停止回答|停止生成/i.test(label);
   });
 }
 
@@ -1064,7 +1064,7 @@ function getCandidateImages() {
     const inComposer = !!element.closest('footer, form, [class*=""composer""], [class*=""input""], [class*=""editor""], [class*=""upload""], [class*=""attachment""], [class*=""thumbnail""], [data-test-id*=""composer""], [data-test-id*=""input""]');
     const inAttachmentRail = !!element.closest('[class*=""upload""], [class*=""attachment""], [class*=""thumbnail""], [data-test-id*=""attachment""], [data-test-id*=""upload""]');
     const label = getElementLabel(element);
-    const looksGenerated = /AI\s*鐢熸垚|AI generated|generated image|preview image|uploaded image preview|鎵€涓婁紶鍥剧墖鐨勯\uE569瑙堝浘/i.test(label)
+    const looksGenerated = /AI\s*生成|AI generated|generated image|preview image|uploaded image preview|所上传图片的预览图/i.test(label)
       || /(^|\\s)image(\\s|$)|preview-image/i.test(className)
       || width >= 300
       || height >= 180;
@@ -1238,7 +1238,7 @@ function getComposerScore(element) {
   const rect = element.getBoundingClientRect();
   let score = rect.width * rect.height;
 
-  if (/message|prompt|ask|gemini|enter|娑堟伅|杈撳叆|鎻愰棶/i.test(label)) {
+  if (/message|prompt|ask|gemini|enter|消息|输入|提问/i.test(label)) {
     score += 200000;
   }
 
@@ -1270,7 +1270,7 @@ function getActiveComposerScore(element) {
   const containerClass = String(container.className || '');
   let score = rect.width * rect.height;
 
-  if (/search|鎼滅储|鏌ユ壘/i.test(label) || /search|鎼滅储|鏌ユ壘/i.test(placeholder)) {
+  if (/search|搜索|查找/i.test(label) || /search|搜索|查找/i.test(placeholder)) {
     score -= 500000;
   }
 
@@ -1338,7 +1338,7 @@ function findSubmitButton(composer) {
       if (isStopLikeElement(candidate, text, className, iconText)) {
         continue;
       }
-      if (/send|submit|run|generate|鍙戦€亅鎻愪氦|杩愯\uE511|鐢熸垚/i.test(text)
+      if (/send|submit|run|generate|发送|提交|运行|生成/i.test(text)
         || /send-icon|send-button/i.test(className)
         || /^\s*send\s*$/i.test(iconText)) {
         return candidate.closest('button, [role=""button""]') || candidate;
@@ -1355,7 +1355,7 @@ function findSubmitButton(composer) {
     if (!isVisible(element)) return false;
     if (element.disabled || element.getAttribute('aria-disabled') === 'true') return false;
     if (isStopLikeElement(element)) return false;
-    return /send|submit|run|generate|鍙戦€亅鎻愪氦|杩愯\uE511|鐢熸垚/i.test(getElementLabel(element))
+    return /send|submit|run|generate|发送|提交|运行|生成/i.test(getElementLabel(element))
       || /send-button/i.test(String(element.className || ''));
   });
 
@@ -1374,13 +1374,13 @@ function isStopLikeElement(element, existingLabel, existingClassName, existingIc
   const label = existingLabel != null ? String(existingLabel || '') : getElementLabel(element);
   const className = existingClassName != null ? String(existingClassName || '') : String((element && element.className) || '');
   const iconText = existingIconText != null ? String(existingIconText || '') : String((element && element.textContent) || '').trim();
-  return /stop generating|stop response|鍋滄\uE11B鍥炵瓟|鍋滄\uE11B鐢熸垚/i.test(label)
+  return /stop generating|stop response|停止回答|停止生成/i.test(label)
     || (/send-button/i.test(className) && /\bstop\b/i.test(className))
     || /^\s*stop\s*$/i.test(iconText);
 }
 
 function findUploadButton(composer) {
-  const explicitButton = document.querySelector('button[aria-label*=""鏂囦欢涓婁紶""]')
+  const explicitButton = document.querySelector('button[aria-label*=""文件上传""]')
     || document.querySelector('button[aria-label*=""upload""]')
     || document.querySelector('button.open.upload-card-button');
   if (explicitButton) {
@@ -1394,7 +1394,7 @@ function findUploadButton(composer) {
       const text = getElementLabel(candidate);
       const iconText = (candidate.textContent || '').trim();
       const className = String(candidate.className || '');
-      if (/upload|attach|insert|photo|image|picture|鍥剧墖|涓婁紶|娣诲姞|闄勪欢|鏂囦欢/i.test(text)
+      if (/upload|attach|insert|photo|image|picture|图片|上传|添加|附件|文件/i.test(text)
         || /upload-icon/i.test(className)
         || /^(add_2|attach_file|image|photo_camera)$/i.test(iconText)) {
         return candidate.closest('button, [role=""button""]') || candidate;
@@ -1402,7 +1402,7 @@ function findUploadButton(composer) {
     }
   }
 
-  return findClickable(/add files|upload|attach|insert|photo|image|picture|鍥剧墖|涓婁紶|娣诲姞|闄勪欢|add|plus/i, 80);
+  return findClickable(/add files|upload|attach|insert|photo|image|picture|图片|上传|添加|附件|add|plus/i, 80);
 }
 
 function findComposerContainer(composer) {
@@ -1737,7 +1737,7 @@ function collectDiagnostics() {
     title: document.title,
     composerFound: !!composer,
     composerContainerFound: !!composerContainer,
-    imageChipFound: !!findClickable(/鍒朵綔鍥剧墖|create images?/i, 120),
+    imageChipFound: !!findClickable(/制作图片|create images?/i, 120),
     modeSelectorFound: !!document.querySelector('button[data-test-id=""bard-mode-menu-button""]'),
     composerText: getComposerText(composer),
     sendFound: !!findSubmitButton(composer),
