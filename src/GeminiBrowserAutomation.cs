@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -627,8 +628,7 @@ internal sealed class GeminiBrowserAutomation : IDisposable
             // Missing dimensions fall back to 1024 x 576, the same defaults the script emits.
             payload.Add("width", imagePayload.ContainsKey("width") ? imagePayload["width"] : 1024);
             payload.Add("height", imagePayload.ContainsKey("height") ? imagePayload["height"] : 576);
-            var record = await BuildGeneratedRecordAsync(payload);
-            return record;
+            return await BuildGeneratedRecordAsync(payload);
         }
         catch
         {
@@ -643,7 +643,7 @@ internal sealed class GeminiBrowserAutomation : IDisposable
     private async Task<GeneratedImageRecord> BuildGeneratedRecordAsync(Dictionary<string, object> image)
     {
         var source = JsonNavigator.GetString(image, "src");
-        if (!string.IsNullOrWhiteSpace(source) && source.StartsWith("data:", StringComparison.OrdinalIgnoreCase) == false)
+        if (!string.IsNullOrWhiteSpace(source) && !source.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
         {
             source = await DownloadImageUrlAsDataUrlAsync(source);
         }
@@ -718,10 +718,10 @@ internal sealed class GeminiBrowserAutomation : IDisposable
             await ConnectAsync();
         }
 
-        var x = clip.ContainsKey("x") ? Convert.ToDouble(clip["x"], System.Globalization.CultureInfo.InvariantCulture) : 0;
-        var y = clip.ContainsKey("y") ? Convert.ToDouble(clip["y"], System.Globalization.CultureInfo.InvariantCulture) : 0;
-        var width = clip.ContainsKey("width") ? Convert.ToDouble(clip["width"], System.Globalization.CultureInfo.InvariantCulture) : 0;
-        var height = clip.ContainsKey("height") ? Convert.ToDouble(clip["height"], System.Globalization.CultureInfo.InvariantCulture) : 0;
+        var x = clip.ContainsKey("x") ? Convert.ToDouble(clip["x"], CultureInfo.InvariantCulture) : 0;
+        var y = clip.ContainsKey("y") ? Convert.ToDouble(clip["y"], CultureInfo.InvariantCulture) : 0;
+        var width = clip.ContainsKey("width") ? Convert.ToDouble(clip["width"], CultureInfo.InvariantCulture) : 0;
+        var height = clip.ContainsKey("height") ? Convert.ToDouble(clip["height"], CultureInfo.InvariantCulture) : 0;
         if (width <= 0 || height <= 0)
         {
             throw new InvalidOperationException("Gemini 图片区域截图失败：截图区域无效。");
@@ -852,7 +852,7 @@ internal sealed class GeminiBrowserAutomation : IDisposable
                 var url = item.ContainsKey("url") ? Convert.ToString(item["url"]) : string.Empty;
                 // Only tabs whose URL begins with the Gemini origin are considered. The comparison
                 // ignores case, and an absent url becomes empty and is skipped.
-                if (url.StartsWith("https://gemini.google.com", StringComparison.OrdinalIgnoreCase) == false)
+                if (!url.StartsWith("https://gemini.google.com", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

@@ -29,7 +29,7 @@ internal static class StylePromptFactory
         List<string> prompts = themes.Select(theme => BuildPrompt(product, meta, theme)).ToList();
         // The index is shifted to be 1-based. This makes "Image N" in a continuation prompt line
         // up with the "Image N" blocks written by BuildMasterPrompt for the same theme order.
-        List<string> toolPrompts = themes.Select((theme, index) => BuildContinuationPrompt(product, meta, theme, index + 1)).ToList();
+        List<string> continuationPrompts = themes.Select((theme, index) => BuildContinuationPrompt(product, meta, theme, index + 1)).ToList();
 
         List<string> doc = new List<string>();
         doc.Add(meta.TopInstruction(product.ProductName));
@@ -81,7 +81,7 @@ internal static class StylePromptFactory
             DirectionLine = meta.DirectionLine,
             TopInstructionZh = meta.TopInstruction(product.ProductName),
             MasterPrompt = BuildMasterPrompt(product, meta, themes),
-            ContinuationPrompts = toolPrompts,
+            ContinuationPrompts = continuationPrompts,
             Prompts = prompts,
             SellingPoints = product.SellingPointsEn,
             Themes = themes,

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 internal sealed class ReferenceImage
@@ -13,9 +14,9 @@ internal sealed class ReferenceImage
     public string MimeType { get; set; }
     public string DataUrl { get; set; }
 
-    public static async System.Threading.Tasks.Task<ReferenceImage> FromFileAsync(string filePath)
+    public static async Task<ReferenceImage> FromFileAsync(string filePath)
     {
-        return await System.Threading.Tasks.Task.Run(() =>
+        return await Task.Run(() =>
         {
             byte[] bytes = File.ReadAllBytes(filePath);
             string mime = GetMimeType(filePath);
@@ -29,9 +30,9 @@ internal sealed class ReferenceImage
         });
     }
 
-    public static async System.Threading.Tasks.Task<ReferenceImage> FromBitmapAsync(Bitmap bitmap, string name)
+    public static async Task<ReferenceImage> FromBitmapAsync(Bitmap bitmap, string name)
     {
-        return await System.Threading.Tasks.Task.Run(() =>
+        return await Task.Run(() =>
         {
             using (MemoryStream ms = new MemoryStream())
             {
@@ -49,9 +50,9 @@ internal sealed class ReferenceImage
         });
     }
 
-    public static async System.Threading.Tasks.Task<ReferenceImage> FromUrlAsync(string url)
+    public static async Task<ReferenceImage> FromUrlAsync(string url)
     {
-        return await System.Threading.Tasks.Task.Run(() =>
+        return await Task.Run(() =>
         {
             using (WebClient client = new WebClient())
             {
@@ -120,7 +121,7 @@ internal sealed class GeneratedImageRecord
 
 internal static class ImageHelper
 {
-    public static System.Drawing.Image FromDataUrl(string dataUrl)
+    public static Image FromDataUrl(string dataUrl)
     {
         int comma = dataUrl.IndexOf(',');
         // With no comma the whole string is taken as bare base64, so plain base64 as well as a
